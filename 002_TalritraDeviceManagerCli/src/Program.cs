@@ -24,9 +24,10 @@ class Program
         services.AddSingleton<IHardwareService, HardwareService>();
         services.AddHttpClient<IDeviceManagerApiClient, DeviceManagerApiClient>(c =>
         {
-            c.BaseAddress = new Uri("https://api.talritra.example");
+            c.BaseAddress = new Uri(Environment.GetEnvironmentVariable("TALRITRA_API_URL") ?? "https://api.talritra.example");
         });
-        services.AddHttpClient<ICloudSmithApiClient, CloudSmithApiClient>();
+        services.AddHttpClient<ICloudSmithApiClient, CloudSmithApiClient>(c =>
+            c.BaseAddress = new Uri(Environment.GetEnvironmentVariable("CLOUDSMITH_API_URL") ?? "https://api.cloudsmith.io"));
         services.AddSingleton<IFirmwareDownloader, FirmwareDownloader>();
         services.AddSingleton<IUpdaterService, UpdaterService>();
 

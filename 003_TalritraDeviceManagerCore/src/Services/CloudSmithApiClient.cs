@@ -14,7 +14,7 @@ public class CloudSmithApiClient(HttpClient httpClient) : ICloudSmithApiClient
         var queryChunk = string.Join(" OR ", targets.ToArray().Select(name => "name:" + name));
 
         // Reads one page of at most 100 packages, so further matches are not returned.
-        var response = await _httpClient.GetAsync("https://api.cloudsmith.io/v1/packages/net-nanoframework/nanoframework-images/?page_size=100&q=" + Uri.EscapeDataString(queryChunk));
+        var response = await _httpClient.GetAsync("v1/packages/net-nanoframework/nanoframework-images/?page_size=100&q=" + Uri.EscapeDataString(queryChunk));
         response.EnsureSuccessStatusCode();
         return JsonSerializer.Deserialize<IEnumerable<NanoFrameworkPackage>>(await response.Content.ReadAsStringAsync(),
             new JsonSerializerOptions

@@ -48,17 +48,20 @@ namespace nanoFramework.Tools.Debugger
 
         public static string StoragePath(string port) => Path.Combine(Folder, port);
 
+        private static string FilePath(string port) => Path.Combine(Folder, port + ".json");
+
         public static IEnumerable<string> Ports() => Folder != "" && Directory.Exists(Folder)
             ? Directory.GetFiles(Folder, "*.json").Select(f => Path.GetFileNameWithoutExtension(f))
             : [];
 
         public static Board? Load(string port)
         {
-            var file = Path.Combine(Folder, port + ".json");
-            return Folder != "" && File.Exists(file) ? JsonSerializer.Deserialize<Board>(File.ReadAllText(file), Options) : null;
+            return Folder != "" && File.Exists(FilePath(port))
+                ? JsonSerializer.Deserialize<Board>(File.ReadAllText(FilePath(port)), Options)
+                : null;
         }
 
-        public void Save(string port) => File.WriteAllText(Path.Combine(Folder, port + ".json"), JsonSerializer.Serialize(this, Options));
+        public void Save(string port) => File.WriteAllText(FilePath(port), JsonSerializer.Serialize(this, Options));
     }
 }
 

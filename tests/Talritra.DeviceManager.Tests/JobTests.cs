@@ -109,12 +109,13 @@ public class JobTests : IClassFixture<ApiServerFixture>
         return output;
     }
 
-    private JsonNode Board(string port) => JsonNode.Parse(File.ReadAllText(Path.Combine(_boards, port + ".json")))!;
+    private string BoardFile(string port) => Path.Combine(_boards, port + ".json");
 
     private void AssertUpdated(string port)
     {
-        Assert.Equal("1.9.1.5", (string?)Board(port)["nanoFrameworkVersion"]);
-        Assert.Equal("1.2.0", (string?)Board(port)["assemblies"]![0]!["version"]);
+        var board = JsonNode.Parse(File.ReadAllText(BoardFile(port)))!;
+        Assert.Equal("1.9.1.5", (string?)board["nanoFrameworkVersion"]);
+        Assert.Equal("1.2.0", (string?)board["assemblies"]![0]!["version"]);
         Assert.True(File.Exists(Path.Combine(_boards, port, "I", "config.json")));
     }
 
@@ -140,9 +141,9 @@ public class JobTests : IClassFixture<ApiServerFixture>
     [Fact]
     public void UpdateAtAPort_AsksFirst_AndFindsNoBoardAtAnEmptyPort()
     {
-        var before = File.ReadAllText(Path.Combine(_boards, "COM4.json"));
+        var before = File.ReadAllText(BoardFile("COM4"));
         Assert.Contains("Deploy app version 1.2.0 [Y/n]?", Run("n", "COM4", "true", "115200"));
-        Assert.Equal(before, File.ReadAllText(Path.Combine(_boards, "COM4.json")));
+        Assert.Equal(before, File.ReadAllText(BoardFile("COM4")));
 
         Assert.Contains("Device found: ESP32-C3 - ESP32-C3.", Run("y", "COM4", "true", "115200"));
         AssertUpdated("COM4");

@@ -8,7 +8,7 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 url=http://127.0.0.1:5080
 
 dotnet build "$root/stubs/ApiServer" -v q -nologo -clp:ErrorsOnly >/dev/null
-dotnet build "$root/002_TalritraDeviceManagerCli" -v q -nologo -clp:ErrorsOnly >/dev/null
+dotnet build "$root/Talritra.DeviceManager.Cli" -v q -nologo -clp:ErrorsOnly >/dev/null
 
 log="$(mktemp)"
 (cd "$root/stubs/ApiServer" && exec dotnet bin/Debug/net10.0/ApiServer.dll --urls "$url") >"$log" 2>&1 </dev/null &
@@ -26,4 +26,4 @@ if [ -z "${NANOFRAMEWORK_BOARDS:-}" ]; then
   cp "$root"/stubs/boards/*.json "$NANOFRAMEWORK_BOARDS"
   echo "Boards: $NANOFRAMEWORK_BOARDS"
 fi
-dotnet "$root/002_TalritraDeviceManagerCli/bin/Debug/net10.0/Talritra.DeviceManager.Cli.dll" "$@"
+dotnet "$root/Talritra.DeviceManager.Cli/bin/Debug/net10.0/Talritra.DeviceManager.Cli.dll" "$@"

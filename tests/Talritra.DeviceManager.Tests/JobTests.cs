@@ -91,7 +91,7 @@ public class JobTests : IClassFixture<ApiServerFixture>
     private string RunAt(string apiUrl, string input, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(ApiServerFixture.Root, "002_TalritraDeviceManagerCli", ApiServerFixture.Build,
+        start.ArgumentList.Add(Path.Combine(ApiServerFixture.Root, "Talritra.DeviceManager.Cli", ApiServerFixture.Build,
             "Talritra.DeviceManager.Cli.dll"));
         foreach (var arg in args)
         {

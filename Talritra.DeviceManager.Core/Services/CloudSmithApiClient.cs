@@ -1,4 +1,3 @@
-using Talritra.DeviceManager.Interface;
 using Talritra.DeviceManager.Interface.Model;
 using System.Text.Json;
 

@@ -1,6 +1,4 @@
-using Talritra.DeviceManager.Interface;
 using Talritra.DeviceManager.Interface.Model;
-using System.Net.Http;
 using System.Text.Json;
 
 namespace Talritra.DeviceManager.Core.Services;

@@ -1,5 +1,3 @@
-using Talritra.DeviceManager.Interface;
-
 namespace Talritra.DeviceManager.Core.Services;
 
 public class FirmwareDownloader(HttpClient httpClient) : IFirmwareDownloader

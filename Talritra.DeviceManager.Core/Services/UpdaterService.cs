@@ -83,9 +83,9 @@ public class UpdaterService : IUpdaterService
         _logger.LogInformation(CustomOutputLogger.EventId, $"Device found: {device.ChipName} - {device.ChipType}.");
         
         _logger.LogInformation(CustomOutputLogger.EventId, "Checking for updates...");
-        var firmware = await _deviceManagerApiClient.GetFirmwareVersions();
-        var firmwareVersions = firmware?.MaxBy(v => v.AppVersion);
-        device.UpdatableTo = firmwareVersions?.AppVersion;
+        var firmwareVersions = await _deviceManagerApiClient.GetFirmwareVersions();
+        var latestFirmware = firmwareVersions?.MaxBy(v => v.AppVersion);
+        device.UpdatableTo = latestFirmware?.AppVersion;
         
         return device;
     }
@@ -101,24 +101,24 @@ public class UpdaterService : IUpdaterService
             throw new InvalidOperationException("No firmware available for this device");
         }
         
-        var version = await _deviceManagerApiClient.GetFirmwareVersion(device.UpdatableTo!);
-        if (version == null)
+        var firmware = await _deviceManagerApiClient.GetFirmwareVersion(device.UpdatableTo!);
+        if (firmware == null)
         {
             throw new InvalidOperationException("No firmware available for this device");
         }
         
         // The archive is saved under its catalogue file name, so UnpackFiles rejects it unless
         // that name ends in ".zip".
-        var firmwareFile = _tempStorageService.GetFilePath(version.FileName);
+        var firmwareFile = _tempStorageService.GetFilePath(firmware.FileName);
         
-        _logger.LogInformation(CustomOutputLogger.EventId, "Downloading firmware " + version.FileName + "...");
+        _logger.LogInformation(CustomOutputLogger.EventId, "Downloading firmware " + firmware.FileName + "...");
         
-        await _firmwareDownloader.DownloadFile(new Uri(version.DownloadUrl), firmwareFile);
+        await _firmwareDownloader.DownloadFile(new Uri(firmware.DownloadUrl), firmwareFile);
         
         var fileSet = _tempStorageService.UnpackFiles(firmwareFile);
         
         _logger.LogInformation(CustomOutputLogger.EventId,
             $"Updating device firmware {device.TargetName} at {device.ComPort}...");
-        await _hardwareService.UpdateFirmware(device.ComPort, device.BaudRate, version.NanoFrameworkVersion, fileSet, eraseConfig);
+        await _hardwareService.UpdateFirmware(device.ComPort, device.BaudRate, firmware.NanoFrameworkVersion, fileSet, eraseConfig);
     }
 }

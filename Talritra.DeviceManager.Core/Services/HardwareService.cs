@@ -68,14 +68,14 @@ public class HardwareService : IHardwareService
     {
         _logger.LogInformation(CustomOutputLogger.EventId, "Connecting to device on " + comPort + "...");
         
-        var device = new EspTool(comPort, baudRate, "dio", 40, null, VerbosityLevel.Normal);
+        var espTool = new EspTool(comPort, baudRate, "dio", 40, null, VerbosityLevel.Normal);
         // deviceInfo is passed on without a null check, unlike in GetDeviceAtComPort.
-        var deviceInfo = device.GetDeviceDetails(null, false, false, false);
+        var deviceInfo = espTool.GetDeviceDetails(null, false, false, false);
         
         _logger.LogInformation(CustomOutputLogger.EventId, "Updating NanoFramework firmware...");
         
         var result = await Esp32Operations.UpdateFirmwareAsync(
-            device,
+            espTool,
             deviceInfo,
             null,
             true,
@@ -108,10 +108,10 @@ public class HardwareService : IHardwareService
             _logger.LogInformation(CustomOutputLogger.EventId, "Updating Talritra firmware...");
             
             var devOps = new NanoDeviceOperations();
-            var result2 = devOps.DeployApplication(comPort, fileSet.FirmwareFile, VerbosityLevel.Diagnostic);
-            if (result2 != 0)
+            var appResult = devOps.DeployApplication(comPort, fileSet.FirmwareFile, VerbosityLevel.Diagnostic);
+            if (appResult != 0)
             {
-                throw new Exception($"Application deployment failed with exit code {result2}");
+                throw new Exception($"Application deployment failed with exit code {appResult}");
             }
         }
 
@@ -122,14 +122,14 @@ public class HardwareService : IHardwareService
             // The file manager reads its job from a JSON file rather than from objects in memory.
             var fileDeploymentFile = CreateFileDeploymentFile(fileSet.FilesToDeploy, comPort);
 
-            var fdm = new nanoFramework.Tools.FirmwareFlasher.FileDeployment.FileDeploymentManager(fileDeploymentFile,
+            var fileDeploymentManager = new nanoFramework.Tools.FirmwareFlasher.FileDeployment.FileDeploymentManager(fileDeploymentFile,
                 comPort,
                 VerbosityLevel.Normal);
 
-            var result3 = await fdm.DeployAsync();
-            if (result3 != 0)
+            var filesResult = await fileDeploymentManager.DeployAsync();
+            if (filesResult != 0)
             {
-                throw new Exception($"Files deployment failed with exit code {result3}");
+                throw new Exception($"Files deployment failed with exit code {filesResult}");
             }
         }
     }

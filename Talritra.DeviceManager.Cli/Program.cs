@@ -64,7 +64,7 @@ class Program
                 // so the tool just exits.
                 if (device != null && device.UpdatableTo is not null)
                 {
-                    System.Console.WriteLine($"Deploy app version {device.UpdatableTo.ToString()} [Y/n]?");
+                    System.Console.WriteLine($"Deploy app version {device.UpdatableTo} [Y/n]?");
                     var input = Console.ReadLine();
                     // Only an explicit "n" cancels; an empty line or end of input counts as yes.
                     if (input != null && input.ToLower() == "n")

@@ -101,7 +101,7 @@ public class UpdaterService : IUpdaterService
             throw new InvalidOperationException("No firmware available for this device");
         }
         
-        var firmware = await _deviceManagerApiClient.GetFirmwareVersion(device.UpdatableTo!);
+        var firmware = await _deviceManagerApiClient.GetFirmwareVersion(device.UpdatableTo);
         if (firmware == null)
         {
             throw new InvalidOperationException("No firmware available for this device");
